@@ -405,6 +405,34 @@ namespace MtabEditor
             return false;
         }
 
+        public bool FindPrevious(string term, bool matchCase, bool wrapWithinTab = true)
+        {
+            if (string.IsNullOrEmpty(term))
+            {
+                return false;
+            }
+
+            RichTextBoxFinds opts = RichTextBoxFinds.Reverse | (matchCase ? RichTextBoxFinds.MatchCase : RichTextBoxFinds.None);
+            // Mirror of FindNext: searches the text before the current selection, so repeated
+            // calls move back past the last hit. Wrapping covers only the text from searchEnd on.
+            int searchEnd = _editor.SelectionStart;
+            int found = searchEnd > 0 ? _editor.Find(term, 0, searchEnd, opts) : -1;
+            if (found < 0 && wrapWithinTab)
+            {
+                found = _editor.Find(term, searchEnd, _editor.TextLength, opts);
+            }
+
+            if (found >= 0)
+            {
+                ClearMarkIfAny();
+                _editor.Select(found, term.Length);
+                _editor.ScrollToCaret();
+                _editor.Focus();
+                return true;
+            }
+            return false;
+        }
+
         public bool ReplaceCurrentAndFindNext(string term, string replacement, bool matchCase, out bool didReplace)
         {
             didReplace = false;
