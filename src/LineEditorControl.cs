@@ -72,10 +72,12 @@ namespace MtabEditor
             }
         }
 
+        // Selection lengths are read as SelectedText.Length throughout: Mono's RichTextBox counts
+        // every line break in SelectionLength twice, while Select takes real character counts.
         public void SaveCaretPosition()
         {
             SavedSelectionStart = _editor.SelectionStart;
-            SavedSelectionLength = _editor.SelectionLength;
+            SavedSelectionLength = _editor.SelectedText.Length;
         }
 
         public void RestoreCaretPosition()
@@ -153,7 +155,7 @@ namespace MtabEditor
                 int clicked = _editor.GetCharIndexFromPosition(e.Location);
                 bool insideSelection = _editor.SelectionLength > 0 &&
                                        clicked >= _editor.SelectionStart &&
-                                       clicked <= _editor.SelectionStart + _editor.SelectionLength;
+                                       clicked <= _editor.SelectionStart + _editor.SelectedText.Length;
                 if (!insideSelection)
                 {
                     _editor.Select(clicked, 0);
@@ -268,7 +270,7 @@ namespace MtabEditor
             }
 
             int start = _editor.SelectionStart;
-            int length = _editor.SelectionLength;
+            int length = _editor.SelectedText.Length;
             // SelectionTabs applies only to the selected paragraphs, so everything is selected
             // first. The user's selection is put back afterwards.
             _editor.SelectAll();
@@ -387,7 +389,7 @@ namespace MtabEditor
             RichTextBoxFinds opts = matchCase ? RichTextBoxFinds.MatchCase : RichTextBoxFinds.None;
             // Searches from the end of the current selection, so repeated calls move past the last
             // hit. Wrapping covers only the text before searchStart.
-            int searchStart = _editor.SelectionStart + _editor.SelectionLength;
+            int searchStart = _editor.SelectionStart + _editor.SelectedText.Length;
             int found = _editor.Find(term, searchStart, opts);
             if (found < 0 && wrapWithinTab)
             {
@@ -451,7 +453,7 @@ namespace MtabEditor
                 // Select the replacement, so FindNext continues searching right after it.
                 int start = _editor.SelectionStart;
                 string rep = replacement ?? string.Empty;
-                _editor.SelectedText = rep;
+                ReplaceSelection(rep);
                 // Selecting the replacement makes FindNext start after it. A replacement that
                 // contains the term is not matched again.
                 _editor.Select(start, rep.Length);
@@ -501,6 +503,19 @@ namespace MtabEditor
             }
         }
 
+        /// <summary>
+        /// Replaces the selection with text. The selection is deleted first: Mono's RichTextBox
+        /// otherwise keeps its caret at the old selection end, past the end of a shorter last
+        /// line, and throws. It also repaints only the changed lines, so the whole box is
+        /// invalidated for the lines that moved.
+        /// </summary>
+        private void ReplaceSelection(string text)
+        {
+            _editor.SelectedText = string.Empty;
+            _editor.SelectedText = text;
+            _editor.Invalidate();
+        }
+
         private void ReplaceEntireText(string newText)
         {
             POINT scrollPos = new POINT();
@@ -519,7 +534,7 @@ namespace MtabEditor
                 // through the normal edit path. The tab stops are then reapplied to the new
                 // content, because the new text can lose the SelectionTabs set on the old text.
                 _editor.SelectAll();
-                _editor.SelectedText = newText ?? string.Empty;
+                ReplaceSelection(newText ?? string.Empty);
                 UpdateTabStopWidth();
                 // Restores the pixel scroll offset read before the swap, so the view stays where
                 // it was even when the line count changes.
@@ -640,7 +655,7 @@ namespace MtabEditor
             if (hasSelection)
             {
                 int selStart = _editor.SelectionStart;
-                _editor.SelectedText = converted;
+                ReplaceSelection(converted);
                 _editor.Select(selStart, converted.Length);
             }
             else
@@ -701,7 +716,7 @@ namespace MtabEditor
 
             ClearMarkIfAny();
             int start = _editor.SelectionStart;
-            _editor.SelectedText = formatted;
+            ReplaceSelection(formatted);
             _editor.Select(start, formatted.Length);
 
             InfoMessage?.Invoke(this, "Tekstas suformatuotas kaip " + formatName);
@@ -812,7 +827,7 @@ namespace MtabEditor
             if (_editor.SelectionLength > 0)
             {
                 int selStart = _editor.SelectionStart;
-                int selEnd = _editor.SelectionStart + _editor.SelectionLength;
+                int selEnd = _editor.SelectionStart + _editor.SelectedText.Length;
                 startLine = _editor.GetLineFromCharIndex(selStart);
                 // For a selection, the end index is one past the last selected char.
                 endLine = _editor.GetLineFromCharIndex(selEnd);
@@ -1200,7 +1215,7 @@ namespace MtabEditor
                 // first and restored afterwards. A caller sees the same selection before and
                 // after.
                 int origStart = _editor.SelectionStart;
-                int origLength = _editor.SelectionLength;
+                int origLength = _editor.SelectedText.Length;
 
                 _editor.Select(_markStart, _markLength);
                 _editor.SelectionColor = _editor.ForeColor;
@@ -1253,7 +1268,7 @@ namespace MtabEditor
             }
 
             int selStart = _editor.SelectionStart;
-            int selEnd = selStart + _editor.SelectionLength;
+            int selEnd = selStart + _editor.SelectedText.Length;
             int selFirstLine = _editor.GetLineFromCharIndex(selStart);
             // selEnd - 1 is used so a selection ending at the start of a line doesn't highlight
             // that line's number. With no selection, only the caret line is highlighted.
@@ -1415,8 +1430,8 @@ namespace MtabEditor
                 {
                     ClearMarkIfAny();
                     // Replaces the current selection, or inserts at the caret. Rows are joined
-                    // with CRLF and there is no trailing line break.
-                    _editor.SelectedText = FormatAsTable(table);
+                    // with "\n", as elsewhere in the editor, and there is no trailing line break.
+                    ReplaceSelection(FormatAsTable(table));
                     return;
                 }
             }
@@ -1520,7 +1535,7 @@ namespace MtabEditor
                 }
                 if (i < cells.Length - 1)
                 {
-                    sb.Append("\r\n");
+                    sb.Append("\n");
                 }
             }
             return sb.ToString();
