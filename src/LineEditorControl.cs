@@ -396,15 +396,7 @@ namespace MtabEditor
                 found = _editor.Find(term, 0, searchStart, opts);
             }
 
-            if (found >= 0)
-            {
-                ClearMarkIfAny();
-                _editor.Select(found, term.Length);
-                _editor.ScrollToCaret();
-                _editor.Focus();
-                return true;
-            }
-            return false;
+            return SelectFound(found, term.Length);
         }
 
         public bool FindPrevious(string term, bool matchCase, bool wrapWithinTab = true)
@@ -424,10 +416,19 @@ namespace MtabEditor
                 found = _editor.Find(term, searchEnd, _editor.TextLength, opts);
             }
 
+            return SelectFound(found, term.Length);
+        }
+
+        /// <summary>
+        /// Selects a match of FindNext or FindPrevious and brings it into view; false when found
+        /// is -1.
+        /// </summary>
+        private bool SelectFound(int found, int length)
+        {
             if (found >= 0)
             {
                 ClearMarkIfAny();
-                _editor.Select(found, term.Length);
+                _editor.Select(found, length);
                 _editor.ScrollToCaret();
                 _editor.Focus();
                 return true;
