@@ -531,10 +531,12 @@ namespace MtabEditor
 
             try
             {
-                // Uses SelectAll plus SelectedText instead of setting Text, so the swap goes
-                // through the normal edit path. The tab stops are then reapplied to the new
-                // content, because the new text can lose the SelectionTabs set on the old text.
-                _editor.SelectAll();
+                // Selects the whole text and replaces the selection instead of setting Text, so
+                // the swap goes through the normal edit path. Select(0, TextLength), not SelectAll:
+                // Mono's SelectAll selects nothing when the caret is at the end after a final line
+                // break. The tab stops are then reapplied to the new content, because the new text
+                // can lose the SelectionTabs set on the old text.
+                _editor.Select(0, _editor.TextLength);
                 ReplaceSelection(newText ?? string.Empty);
                 UpdateTabStopWidth();
                 // Restores the pixel scroll offset read before the swap, so the view stays where

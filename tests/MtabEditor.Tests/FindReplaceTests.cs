@@ -33,8 +33,11 @@ namespace MtabEditor.Tests
         [Fact]
         public void ReplaceAllChangesEveryTabAndReportsTheTotal()
         {
-            using (var form = Open("##A\nAlfa alfa\n##B\nalfa"))
+            using (var form = Open("##A\nAlfa alfa\n##B\nalfa\n"))
             {
+                // The caret at the very end of a tab that ends with a line break.
+                var last = ((LineEditorControl)form.Tabs.TabPages[1].Controls[0]).Editor;
+                last.Select(last.TextLength, 0);
                 FindReplaceForm find = form.ShowFindReplace(true);
                 find.SearchText = "alfa";
                 find.ReplaceText = "x";
@@ -42,7 +45,7 @@ namespace MtabEditor.Tests
                 Click(find, "Pakeisti visus");
                 Assert.Equal("Pakeista: 2", Result(find));
                 Assert.Equal("##A\nAlfa x", form.CurrentEditor.Editor.Text);
-                Assert.Equal("x", TabText(form, 1).Split('\n')[1]);
+                Assert.Equal("##B\nx\n", TabText(form, 1));
 
                 Check(find, "Skirti raidžių dydį", false);
                 find.SearchText = "ALFA";
