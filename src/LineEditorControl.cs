@@ -129,8 +129,13 @@ namespace MtabEditor
 
             _editor.TextChanged += (s, e) =>
             {
-                // Any edit clears the copy highlight first, so its saved range never points into
-                // changed text.
+                // An edit may have moved the copy highlight away from its saved range, so the whole
+                // text is repainted in the editor colours: the highlight is its only formatting.
+                if (_markStart >= 0)
+                {
+                    _markStart = 0;
+                    _markLength = _editor.TextLength;
+                }
                 HandleInteraction();
                 UpdateGutterWidth();
                 _gutter.Invalidate();
@@ -220,6 +225,7 @@ namespace MtabEditor
                 {
                     _syncTimer.Dispose();
                 }
+                _markAutoClearTimer.Dispose();
             }
             base.Dispose(disposing);
         }
