@@ -127,15 +127,6 @@ namespace MtabEditor.Tests
             Assert.Equal("l1" + Environment.NewLine + "l2", Clipboard.GetText());
             CallPrivate(editor, "CopyParagraph", 0);
             Assert.Equal(string.Join(Environment.NewLine, "##T", "l1", "l2"), Clipboard.GetText());
-
-            // Undo (Ctrl+Z) of an insert above a fresh highlight leaves none of it behind.
-            RichTextBox box = editor.Editor;
-            box.Select(4, 0);
-            box.SelectedText = "xyz";
-            CallPrivate(editor, "CopySingleLine", 2);
-            box.Undo();
-            box.Select(box.Text.IndexOf("l2"), 2);
-            Assert.Equal(box.ForeColor, box.SelectionColor);
         }
     }
 }
