@@ -117,7 +117,6 @@ namespace MtabEditor
                     if (alwaysSep != null)
                         AlwaysRunInSeparateWindow = Convert.ToInt32(alwaysSep) != 0;
 
-                    if (alwaysSep != null) AlwaysRunInSeparateWindow = Convert.ToInt32(alwaysSep) != 0;
                     // The tab font follows the same rules as the editor font: it needs both a name
                     // and a size, and a size of 0 or less falls back to 10.
                     if (!string.IsNullOrEmpty(tabFontName) && tabSizeVal != null)
@@ -169,7 +168,6 @@ namespace MtabEditor
                     key.SetValue("TabInactiveBackColor", TabInactiveBackColor.ToArgb());
                     key.SetValue("MaxTabNameLength",     MaxTabNameLength);
                     key.SetValue("SkipRunConfirmation",  SkipRunConfirmation ? 1 : 0);
-                    key.SetValue("AlwaysRunInSeparateWindow", AlwaysRunInSeparateWindow ? 1 : 0);
                     key.SetValue("AlwaysRunInSeparateWindow", AlwaysRunInSeparateWindow ? 1 : 0);
                     key.SetValue("TabFontName",            TabFont.Name ?? "Arial");
                     key.SetValue("TabFontSize",            TabFont.Size.ToString(System.Globalization.CultureInfo.InvariantCulture));
