@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace MtabEditor
@@ -13,12 +15,12 @@ namespace MtabEditor
         private readonly Timer _syncTimer;
         private bool _suppressChangeNotification;
 
-        private static readonly System.Collections.Generic.Dictionary<char, char> OpenToClose = new System.Collections.Generic.Dictionary<char, char>
+        private static readonly Dictionary<char, char> OpenToClose = new Dictionary<char, char>
         {
             { '{', '}' }, { '(', ')' }, { '[', ']' }
         };
 
-        private static readonly System.Collections.Generic.Dictionary<char, char> CloseToOpen = new System.Collections.Generic.Dictionary<char, char>
+        private static readonly Dictionary<char, char> CloseToOpen = new Dictionary<char, char>
         {
             { '}', '{' }, { ')', '(' }, { ']', '[' }
         };
@@ -26,10 +28,10 @@ namespace MtabEditor
         private int _markLength;
 
         [DllImport("user32.dll", CharSet = CharSet.Auto)]
-        private static extern System.IntPtr SendMessage(System.IntPtr hWnd, int msg, System.IntPtr wParam, System.IntPtr lParam);
+        private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
 
         [DllImport("user32.dll", EntryPoint = "SendMessage")]
-        private static extern System.IntPtr SendMessagePoint(System.IntPtr hWnd, int msg, System.IntPtr wParam, ref POINT lParam);
+        private static extern IntPtr SendMessagePoint(IntPtr hWnd, int msg, IntPtr wParam, ref POINT lParam);
 
         private struct POINT
         {
@@ -736,7 +738,7 @@ namespace MtabEditor
             int a, b;
             GetAffectedLineRange(out a, out b);
 
-            var cur = new System.Collections.Generic.List<string>(_editor.Lines);
+            var cur = new List<string>(_editor.Lines);
             int count = b - a + 1;
             if (count <= 0 || a < 0)
             {
@@ -781,7 +783,7 @@ namespace MtabEditor
                 return;
             }
 
-            var cur = new System.Collections.Generic.List<string>(_editor.Lines);
+            var cur = new List<string>(_editor.Lines);
             // Adds or removes exactly one space per line. On unindent, lines without a leading
             // space are left as they are.
             for (int i = a; i <= b && i < cur.Count; i++)
@@ -1085,14 +1087,14 @@ namespace MtabEditor
             return true;
         }
 
-        private static System.Collections.Generic.List<TagOcc> FindAllTagOccurrences(string text, string tagName)
+        private static List<TagOcc> FindAllTagOccurrences(string text, string tagName)
         {
-            var result = new System.Collections.Generic.List<TagOcc>();
+            var result = new List<TagOcc>();
             // \b stops a tag name from matching a longer name. For "b", "<br>" is not counted.
             // Group 1 captures a leading '/' and group 2 a trailing '/' before '>'.
-            string pattern = @"<(/?)" + System.Text.RegularExpressions.Regex.Escape(tagName) + @"\b[^>]*?(/?)>";
-            var matches = System.Text.RegularExpressions.Regex.Matches(text, pattern);
-            foreach (System.Text.RegularExpressions.Match m in matches)
+            string pattern = @"<(/?)" + Regex.Escape(tagName) + @"\b[^>]*?(/?)>";
+            var matches = Regex.Matches(text, pattern);
+            foreach (Match m in matches)
             {
                 result.Add(new TagOcc
                 {
@@ -1479,7 +1481,7 @@ namespace MtabEditor
             // Line endings are normalised to "\n" first, so CRLF, CR and LF input all split the
             // same way. Trailing empty lines are dropped, so a copied range that ends in a line
             // break doesn't add a short row.
-            var lines = new System.Collections.Generic.List<string>(text.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n'));
+            var lines = new List<string>(text.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n'));
             while (lines.Count > 0 && lines[lines.Count - 1].Length == 0)
             {
                 lines.RemoveAt(lines.Count - 1);
@@ -1489,7 +1491,7 @@ namespace MtabEditor
                 return false;
             }
 
-            var rowsList = new System.Collections.Generic.List<string[]>();
+            var rowsList = new List<string[]>();
             foreach (string l in lines)
             {
                 rowsList.Add(l.Split('\t'));
@@ -1531,7 +1533,7 @@ namespace MtabEditor
                 }
             }
 
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             for (int i = 0; i < cells.Length; i++)
             {
                 for (int j = 0; j < cols; j++)
