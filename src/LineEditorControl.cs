@@ -371,7 +371,7 @@ namespace MtabEditor
                 // Returns -1 at the end of the text, where there is no char under the caret.
                 return -1;
             }
-            return (int)text[pos];
+            return text[pos];
         }
 
         public void FocusAtStart()
@@ -1060,16 +1060,15 @@ namespace MtabEditor
                 content = content.Substring(1);
             }
 
-            // TrimEnd with an empty array trims whitespace, so "<br />" is detected as
-            // self-closing.
-            string trimmed = content.TrimEnd(Array.Empty<char>());
+            // Trailing whitespace is trimmed first, so "<br />" is detected as self-closing.
+            string trimmed = content.TrimEnd();
             isSelfClosing = trimmed.EndsWith("/");
             if (isSelfClosing)
             {
                 content = trimmed.Substring(0, trimmed.Length - 1);
             }
 
-            content = content.TrimStart(Array.Empty<char>());
+            content = content.TrimStart();
 
             int nameEnd = 0;
             while (nameEnd < content.Length && !char.IsWhiteSpace(content[nameEnd]) && content[nameEnd] != '/')
