@@ -375,10 +375,10 @@ namespace MtabEditor
                     {
                         // History is stored as a REG_MULTI_SZ value; any other value type gives
                         // null and an empty history.
-                        var settings = key.GetValue(valueName) as string[];
-                        if (settings != null)
+                        var history = key.GetValue(valueName) as string[];
+                        if (history != null)
                         {
-                            list.AddRange(settings.Take(MaxHistoryCount));
+                            list.AddRange(history.Take(MaxHistoryCount));
                         }
                     }
                 }

@@ -686,13 +686,13 @@ namespace MtabEditor
         private static string ConvertAnsiToUtf8(string s)
         {
             Encoding latin1 = Encoding.GetEncoding(28591);
-            // Re-decodes the Latin-1 bytes as Windows-1257, despite the local's name. Each char
-            // below U+0100 becomes the byte with the same value, so text that was Windows-1257
-            // bytes misread as Latin-1 gets its Baltic letters back. Chars above U+00FF have no
-            // Latin-1 byte and come back as the encoder's replacement byte.
-            Encoding utf8 = Encoding.GetEncoding(1257);
+            // Re-decodes the Latin-1 bytes as Windows-1257. Each char below U+0100 becomes the
+            // byte with the same value, so text that was Windows-1257 bytes misread as Latin-1
+            // gets its Baltic letters back. Chars above U+00FF have no Latin-1 byte and come back
+            // as the encoder's replacement byte.
+            Encoding windows1257 = Encoding.GetEncoding(1257);
             byte[] raw = latin1.GetBytes(s);
-            return utf8.GetString(raw);
+            return windows1257.GetString(raw);
         }
 
         /// <summary>
@@ -1291,13 +1291,13 @@ namespace MtabEditor
 
             int lineHeight = LineHeight();
 
-            Color textColor = Color.FromArgb(85, 85, 85);
+            Color selBackColor = Color.FromArgb(85, 85, 85);
             Color selTextColor = Color.White;
 
             using (Font gutterFont = new Font(_editor.Font.FontFamily, Math.Max(7f, _editor.Font.Size - 1f)))
             using (Pen borderPen = new Pen(Color.Gainsboro))
             using (Pen rightBorderPen = new Pen(ControlPaint.Dark(_gutter.BackColor, 0.1f)))
-            using (SolidBrush selBrush = new SolidBrush(textColor))
+            using (SolidBrush selBrush = new SolidBrush(selBackColor))
             {
                 TextFormatFlags flags = TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPadding;
 
